@@ -296,7 +296,7 @@ public static class VeilLinks
 
     // What a link is asking for, or null: the word after the scheme, with leading and trailing
     // slashes, query and fragment ignored.
-    public static string? Command(string arg)
+    public static string? Command(string? arg)
     {
         var commands = new Dictionary<string, string>
         {

@@ -11,12 +11,12 @@ internal static class SystemState
 {
     private const string Personalize = @"Software\Microsoft\Windows\CurrentVersion\Themes\Personalize";
 
-    /// <summary>Everything <see cref="Effects.Choose"/> reads off the system, in one read.</summary>
+    /// <summary>Everything <see cref="BlurPlan.Candidates"/> reads off the system, in one read.</summary>
     public static BlurConditions Read() => new(
-        BuildNumber: Environment.OSVersion.Version.Build,
-        Transparent: TransparencyEffectsOn(),
+        WindowsBuild: Environment.OSVersion.Version.Build,
+        TransparencyEffects: TransparencyEffectsOn(),
         HighContrast: SystemInformation.HighContrast,
-        Remote: SystemInformation.TerminalServerSession,
+        RemoteSession: SystemInformation.TerminalServerSession,
         BatterySaver: BatterySaverOn());
 
     /// <summary>

@@ -1,0 +1,70 @@
+namespace ScreenVeil;
+
+/// <summary>The settings window: each change is kept at once and an up veil takes it at once.</summary>
+internal sealed class SettingsForm : Form
+{
+    private static readonly string[] ScopeOrder = [Scopes.All, Scopes.Own, Scopes.Chosen];
+
+    private readonly VeilApp _app;
+    private readonly TableLayoutPanel _table = new() { ColumnCount = 2, AutoSize = true, Dock = DockStyle.Fill, Padding = new Padding(12) };
+    private readonly CheckedListBox _screens = new() { CheckOnClick = true, Height = 60, Width = 260 };
+
+    public SettingsForm(VeilApp app)
+    {
+        _app = app;
+        var settings = app.Settings;
+        Text = "Screen Veil settings";
+        FormBorderStyle = FormBorderStyle.FixedDialog;
+        MaximizeBox = false;
+        AutoSize = true;
+        AutoSizeMode = AutoSizeMode.GrowAndShrink;
+        StartPosition = FormStartPosition.CenterScreen;
+        Controls.Add(_table);
+
+        var look = Choices(Looks.All.Select(Looks.Title), Looks.All.ToList().IndexOf(settings.Look));
+        look.SelectedIndexChanged += (_, _) => Change(() => settings.Look = Looks.All[look.SelectedIndex]);
+        Row("Look", look);
+
+        var scope = Choices(ScopeOrder.Select(Scopes.Title), Array.IndexOf(ScopeOrder, settings.Scope));
+        scope.SelectedIndexChanged += (_, _) => Change(() =>
+        {
+            settings.Scope = ScopeOrder[scope.SelectedIndex];
+            _screens.Enabled = settings.Scope == Scopes.Chosen;
+        });
+        Row("Covers", scope);
+
+        foreach (var screen in Screens.All())
+            _screens.Items.Add(screen.Key, settings.Chosen.Contains(screen.Key, StringComparer.OrdinalIgnoreCase));
+        _screens.Enabled = settings.Scope == Scopes.Chosen;
+        _screens.ItemCheck += (_, e) => BeginInvoke(new Action(() => Change(() => settings.Chosen = _screens.CheckedItems.Cast<string>().ToList())));
+        Row("Screens", _screens);
+
+        var strength = new TrackBar { Minimum = Strength.Min, Maximum = Strength.Max, Value = settings.Strength, TickFrequency = 10, Width = 260 };
+        strength.ValueChanged += (_, _) => Change(() => settings.Strength = strength.Value);
+        Row("Strength", strength);
+
+        var blurNow = new Button { Text = "Blur now", AutoSize = true };
+        blurNow.Click += (_, _) => _app.Blur("settings");
+        Row("", blurNow);
+    }
+
+    private void Row(string label, Control control)
+    {
+        _table.Controls.Add(new Label { Text = label, AutoSize = true, Anchor = AnchorStyles.Left, Margin = new Padding(3, 8, 12, 3) });
+        _table.Controls.Add(control);
+    }
+
+    private static ComboBox Choices(IEnumerable<string> titles, int selected)
+    {
+        var box = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 260 };
+        box.Items.AddRange(titles.ToArray<object>());
+        box.SelectedIndex = Math.Max(0, selected);
+        return box;
+    }
+
+    private void Change(Action change)
+    {
+        change();
+        _app.SettingsChanged();
+    }
+}

@@ -1,0 +1,170 @@
+namespace ScreenVeil;
+
+/// <summary>
+/// The running program: the tray icon and its menu, the veil over the screens, the settings and
+/// their window, and the message window that links reach it through.
+/// </summary>
+internal sealed class VeilApp : ApplicationContext
+{
+    /// <summary>Where the settings are kept.</summary>
+    internal static string Folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ScreenVeil");
+
+    private readonly NotifyIcon _tray;
+    private readonly ToolStripMenuItem _blurItem;
+    private VeilWindow[] _veils = [];
+    private SettingsForm? _settingsWindow;
+
+    public static VeilApp? Current { get; private set; }
+
+    public VeilApp(bool startup, bool blurProbe, bool hangTest)
+    {
+        Current = this;
+        Settings = VeilSettings.Load(SettingsFile);
+        MessageWindow = new MessageWindow(this);
+        LinkProtocol.Register();
+
+        _blurItem = new ToolStripMenuItem("Blur screens", null, (_, _) => Toggle("menu"));
+        var menu = new ContextMenuStrip();
+        menu.Items.AddRange([_blurItem, new ToolStripMenuItem("Settings…", null, (_, _) => ShowSettings()),
+            new ToolStripSeparator(), new ToolStripMenuItem("Quit", null, (_, _) => Quit())]);
+        menu.Opening += (_, _) => _blurItem.Text = Blurred ? "Show screens" : "Blur screens";
+        _tray = new NotifyIcon { Icon = Glyph(SystemState.TaskbarIsLight()), Text = "Screen Veil", ContextMenuStrip = menu, Visible = true };
+
+        if (!startup) MessageWindow.BeginInvoke(new Action(ShowSettings));
+    }
+
+    public VeilSettings Settings { get; }
+    public MessageWindow MessageWindow { get; }
+    public bool Blurred { get; private set; }
+    /// <summary>The veil's windows, one or two layers a screen, while the screens are blurred.</summary>
+    public IReadOnlyList<VeilWindow> Veils => _veils;
+
+    private static string SettingsFile => Path.Combine(Folder, "settings.json");
+
+    public void Blur(string how)
+    {
+        if (Blurred) return;
+        Blurred = true;
+        Lay(BlurPlan.Candidates(SystemState.Read()));
+    }
+
+    public void Show()
+    {
+        if (!Blurred) return;
+        Blurred = false;
+        Lift();
+    }
+
+    public void Toggle(string how)
+    {
+        if (Blurred) Show();
+        else Blur(how);
+    }
+
+    /// <summary>Once the message loop runs, does what a link asks.</summary>
+    public void RunLinkSoon(string command) => MessageWindow.BeginInvoke(new Action(() => RunLink(command)));
+
+    public void RunLink(string command)
+    {
+        switch (VeilLinks.Command(command))
+        {
+            case "blur": Blur("link"); break;
+            case "show": Show(); break;
+            case "toggle": Toggle("link"); break;
+        }
+    }
+
+    /// <summary>A change made in the settings window: kept at once, and an up veil takes it at once.</summary>
+    public void SettingsChanged()
+    {
+        Settings.Save(SettingsFile);
+        if (Blurred) Lay(BlurPlan.Candidates(SystemState.Read()));
+    }
+
+    public void DisplayChanged()
+    {
+        Screens.Invalidate();
+        if (Blurred) Lay(BlurPlan.Candidates(SystemState.Read()));
+    }
+
+    public void ShowSettings()
+    {
+        if (_settingsWindow is null || _settingsWindow.IsDisposed) _settingsWindow = new SettingsForm(this);
+        _settingsWindow.Show();
+        _settingsWindow.Activate();
+    }
+
+    public void Quit()
+    {
+        Show();
+        Settings.Save(SettingsFile);
+        _tray.Visible = false;
+        _tray.Dispose();
+        ExitThread();
+    }
+
+    public void Fail(Exception exception)
+    {
+        Unveil();
+        MessageBox.Show("Screen Veil ran into a problem and has to close.\n\n" + exception.Message, "Screen Veil",
+            MessageBoxButtons.OK, MessageBoxIcon.Error);
+        Quit();
+    }
+
+    /// <summary>Drops every veil at once, from any thread: off the UI thread the windows are only hidden.</summary>
+    public void Unveil()
+    {
+        if (!MessageWindow.InvokeRequired)
+        {
+            Show();
+            return;
+        }
+        foreach (var veil in _veils)
+        {
+            try { Native.ShowWindowAsync(veil.Window, Native.SW_HIDE); }
+            catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException) { }
+        }
+    }
+
+    /// <summary>Covers the screens the scope picks, replacing any veil already up.</summary>
+    private void Lay(IReadOnlyList<BlurRecipe> recipes)
+    {
+        var screens = Screens.All();
+        var pointer = Screens.At(new PixelPoint(Cursor.Position.X, Cursor.Position.Y));
+        var keys = Scopes.Pick(Settings.Scope, screens.Select(s => s.Key).ToList(), pointer?.Key, Settings.Chosen);
+        var tint = Looks.Tint(Settings.Look);
+        var veils = new List<VeilWindow>();
+        foreach (var screen in screens.Where(s => keys.Contains(s.Key)))
+        {
+            veils.Add(new VeilWindow(screen.Bounds, recipes, tint, Strength.FirstLayer(Settings.Strength)));
+            if (Strength.SecondLayer(Settings.Strength) > 0)
+                veils.Add(new VeilWindow(screen.Bounds, recipes, tint, Strength.SecondLayer(Settings.Strength)));
+        }
+        Lift();
+        _veils = veils.ToArray();
+        foreach (var veil in _veils) veil.Show();
+    }
+
+    private void Lift()
+    {
+        var veils = _veils;
+        _veils = [];
+        foreach (var veil in veils) veil.Dispose();
+    }
+
+    /// <summary>The tray glyph, a half-veiled circle: dark on a light taskbar, light on a dark one.</summary>
+    private static Icon Glyph(bool lightTaskbar)
+    {
+        using var bitmap = new Bitmap(32, 32);
+        using (var g = Graphics.FromImage(bitmap))
+        {
+            g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+            var ink = lightTaskbar ? Color.FromArgb(0x1C, 0x20, 0x29) : Color.White;
+            using var pen = new Pen(ink, 3);
+            using var brush = new SolidBrush(ink);
+            g.DrawEllipse(pen, 3, 3, 25, 25);
+            g.FillPie(brush, 3, 3, 25, 25, 90, 180);
+        }
+        return Icon.FromHandle(bitmap.GetHicon());
+    }
+}

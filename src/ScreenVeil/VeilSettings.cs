@@ -1,0 +1,47 @@
+using System.Text;
+using System.Text.Json;
+
+namespace ScreenVeil;
+
+/// <summary>What the user chose, kept in one JSON file beside the history.</summary>
+public sealed class VeilSettings
+{
+    public string Look { get; set; } = Looks.Dark;
+    public string Scope { get; set; } = Scopes.All;
+    /// <summary>The screens' keys that the "chosen" scope covers.</summary>
+    public List<string> Chosen { get; set; } = [];
+    public int Strength { get; set; } = ScreenVeil.Strength.Default;
+
+    /// <summary>A missing or unreadable file gives the defaults; every value comes back in range.</summary>
+    public static VeilSettings Load(string file)
+    {
+        VeilSettings? settings = null;
+        try
+        {
+            if (File.Exists(file))
+                settings = JsonSerializer.Deserialize<VeilSettings>(File.ReadAllText(file, Encoding.UTF8));
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or NotSupportedException)
+        {
+        }
+        settings ??= new VeilSettings();
+        settings.Look = Looks.Normalize(settings.Look);
+        settings.Scope = Scopes.Normalize(settings.Scope);
+        settings.Chosen ??= [];
+        settings.Strength = ScreenVeil.Strength.Clamp(settings.Strength);
+        return settings;
+    }
+
+    public void Save(string file)
+    {
+        try
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+            // A side file moved over the settings, so a failed write leaves the old settings whole.
+            var tmp = file + ".tmp";
+            File.WriteAllText(tmp, JsonSerializer.Serialize(this, new JsonSerializerOptions { WriteIndented = true }), Encoding.UTF8);
+            File.Move(tmp, file, true);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
+    }
+}

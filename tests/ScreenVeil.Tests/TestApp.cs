@@ -1,0 +1,26 @@
+using System.Reflection;
+using ScreenVeil;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ScreenVeil.Tests;
+
+/// <summary>A VeilApp as Program makes it, keeping its files in a folder of its own.</summary>
+internal static class TestApp
+{
+    public static VeilApp Start()
+    {
+        VeilApp.Folder = Path.Combine(Path.GetTempPath(), "ScreenVeil.Tests", Guid.NewGuid().ToString("N"));
+        return new VeilApp(startup: true, blurProbe: false, hangTest: false);
+    }
+
+    /// <summary>Hands the message window a message, as Windows would.</summary>
+    public static void Send(VeilApp app, int msg, IntPtr wParam, IntPtr lParam)
+    {
+        var message = Message.Create(app.MessageWindow.Handle, msg, wParam, lParam);
+        typeof(MessageWindow).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(app.MessageWindow, [message]);
+    }
+
+    public static T Find<T>(Control parent, Func<T, bool> match) where T : Control
+        => parent.Controls.OfType<T>().FirstOrDefault(match) ?? parent.Controls.Cast<Control>().Select(c => Find(c, match)).First(c => c != null);
+}

@@ -1,0 +1,99 @@
+using System.Runtime.InteropServices;
+using Microsoft.Win32;
+using Valnovik.Common;
+
+namespace ScreenVeil.Tests;
+
+public class VeilAppTests
+{
+    [Fact]
+    public void MenuBlurCoversEveryScreenAndShowLiftsIt()
+    {
+        var app = TestApp.Start();
+        try
+        {
+            app.Toggle("menu");
+            Assert.True(app.Blurred);
+            Assert.Equal(Screens.All().Select(s => s.Bounds.Left), app.Veils.Select(v => v.Bounds.Left));
+            Assert.All(app.Veils, v => Assert.Equal(BlurRecipe.SolidCover, v.Recipe));
+            app.Toggle("menu");
+            Assert.False(app.Blurred);
+            Assert.Empty(app.Veils);
+        }
+        finally { app.Quit(); }
+    }
+
+    [Fact]
+    public void LinksBlurToggleAndIgnoreUnknownWords()
+    {
+        var app = TestApp.Start();
+        try
+        {
+            app.RunLink("screenveil:blur");
+            Assert.True(app.Blurred);
+            app.RunLink("screenveil:nothing");
+            Assert.True(app.Blurred);
+            app.RunLink("screenveil:toggle");
+            Assert.False(app.Blurred);
+            app.RunLink("screenveil:toggle");
+            app.RunLink("screenveil://show/");
+            Assert.False(app.Blurred);
+        }
+        finally { app.Quit(); }
+    }
+
+    [Fact]
+    public void LinkHandedOverByWmCopyDataRuns()
+    {
+        var app = TestApp.Start();
+        var text = Marshal.StringToHGlobalUni("blur");
+        var data = Marshal.AllocHGlobal(Marshal.SizeOf<Native.COPYDATASTRUCT>());
+        try
+        {
+            Marshal.StructureToPtr(new Native.COPYDATASTRUCT { cbData = 10, lpData = text }, data, false);
+            TestApp.Send(app, Native.WM_COPYDATA, IntPtr.Zero, data);
+            Assert.True(app.Blurred);
+        }
+        finally
+        {
+            Marshal.FreeHGlobal(data);
+            Marshal.FreeHGlobal(text);
+            app.Quit();
+        }
+    }
+
+    [Fact]
+    public void SettingsWindowBlursAndKeepsItsChangesAcrossARestart()
+    {
+        var app = TestApp.Start();
+        try
+        {
+            app.ShowSettings();
+            var window = Application.OpenForms.OfType<SettingsForm>().Last();
+            TestApp.Find<ComboBox>(window, c => c.Items.Contains("Dark glass")).SelectedIndex = 1;
+            TestApp.Find<ComboBox>(window, c => c.Items.Contains("Screens I choose")).SelectedIndex = 2;
+            TestApp.Find<TrackBar>(window, _ => true).Value = 150;
+            TestApp.Find<Button>(window, b => b.Text == "Blur now").PerformClick();
+            Assert.True(app.Blurred);
+            // Past the default strength a second layer stands over each screen.
+            Assert.Equal(2 * Screens.All().Count, app.Veils.Count);
+            window.Close();
+
+            var again = VeilSettings.Load(Path.Combine(VeilApp.Folder, "settings.json"));
+            Assert.Equal((Looks.Light, Scopes.Chosen, 150), (again.Look, again.Scope, again.Strength));
+        }
+        finally { app.Quit(); }
+    }
+
+    [Fact]
+    public void UninstallRemovesTheLinkProtocolAndTheSignInEntry()
+    {
+        LinkProtocol.Register();
+        SignInStartup.Enable(VeilProduct.Product, "ScreenVeil.exe");
+        LinkProtocol.Remove();
+        Assert.False(SelfInstall.Run(VeilProduct.Product, ["--uninstall"]));
+        Assert.Null(Registry.CurrentUser.OpenSubKey(@"Software\Classes\screenveil"));
+        using var run = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run");
+        Assert.Null(run?.GetValue(VeilProduct.Product.AppUserModelId));
+    }
+}
