@@ -43,6 +43,14 @@ internal sealed class SettingsForm : Form
         strength.ValueChanged += (_, _) => Change(() => settings.Strength = strength.Value);
         Row("Strength", strength);
 
+        var size = Choices(Enumerable.Range(0, 3).Select(ButtonSizes.Title), settings.ButtonSize);
+        size.SelectedIndexChanged += (_, _) => Change(() => settings.ButtonSize = size.SelectedIndex);
+        Row("Button size", size);
+
+        var idle = new NumericUpDown { Minimum = 20, Maximum = 100, Value = settings.IdlePercent, Width = 60 };
+        idle.ValueChanged += (_, _) => Change(() => settings.IdlePercent = ButtonSizes.ClampIdle((int)idle.Value));
+        Row("Button when idle (%)", idle);
+
         var blurNow = new Button { Text = "Blur now", AutoSize = true };
         blurNow.Click += (_, _) => _app.Blur("settings");
         Row("", blurNow);

@@ -28,6 +28,8 @@ internal sealed class VeilApp : ApplicationContext
         menu.Items.AddRange([_blurItem, new ToolStripMenuItem("Settings…", null, (_, _) => ShowSettings()),
             new ToolStripSeparator(), new ToolStripMenuItem("Quit", null, (_, _) => Quit())]);
         menu.Opening += (_, _) => _blurItem.Text = Blurred ? "Show screens" : "Blur screens";
+        Button = new ButtonWindow(this);
+        Button.Show();
         _tray = new NotifyIcon { Icon = Glyph(SystemState.TaskbarIsLight()), Text = "Screen Veil", ContextMenuStrip = menu, Visible = true };
 
         if (!startup) MessageWindow.BeginInvoke(new Action(ShowSettings));
@@ -36,6 +38,7 @@ internal sealed class VeilApp : ApplicationContext
     public VeilSettings Settings { get; }
     public MessageWindow MessageWindow { get; }
     public bool Blurred { get; private set; }
+    public ButtonWindow Button { get; }
     /// <summary>The veil's windows, one or two layers a screen, while the screens are blurred.</summary>
     public IReadOnlyList<VeilWindow> Veils => _veils;
 
@@ -46,6 +49,7 @@ internal sealed class VeilApp : ApplicationContext
         if (Blurred) return;
         Blurred = true;
         Lay(BlurPlan.Candidates(SystemState.Read()));
+        Button.Invalidate();
     }
 
     public void Show()
@@ -53,6 +57,7 @@ internal sealed class VeilApp : ApplicationContext
         if (!Blurred) return;
         Blurred = false;
         Lift();
+        Button.Invalidate();
     }
 
     public void Toggle(string how)
@@ -79,12 +84,14 @@ internal sealed class VeilApp : ApplicationContext
     {
         Settings.Save(SettingsFile);
         if (Blurred) Lay(BlurPlan.Candidates(SystemState.Read()));
+        Button.Place();
     }
 
     public void DisplayChanged()
     {
         Screens.Invalidate();
         if (Blurred) Lay(BlurPlan.Candidates(SystemState.Read()));
+        Button.Place();
     }
 
     public void ShowSettings()
@@ -100,6 +107,7 @@ internal sealed class VeilApp : ApplicationContext
         Settings.Save(SettingsFile);
         _tray.Visible = false;
         _tray.Dispose();
+        Button.Close();
         ExitThread();
     }
 
@@ -143,6 +151,9 @@ internal sealed class VeilApp : ApplicationContext
         Lift();
         _veils = veils.ToArray();
         foreach (var veil in _veils) veil.Show();
+        // Shown again so that it stands above the veil it can lift.
+        Button.Hide();
+        Button.Show();
     }
 
     private void Lift()

@@ -11,6 +11,11 @@ public sealed class VeilSettings
     /// <summary>The screens' keys that the "chosen" scope covers.</summary>
     public List<string> Chosen { get; set; } = [];
     public int Strength { get; set; } = ScreenVeil.Strength.Default;
+    /// <summary>The floating button's size, as ButtonSizes numbers it.</summary>
+    public int ButtonSize { get; set; } = 1;
+    /// <summary>How solid the floating button draws while idle, in percent.</summary>
+    public int IdlePercent { get; set; } = (int)Math.Round(VeilLook.IdleOpacity * 100);
+    public ButtonSpot Spot { get; set; } = ButtonSpot.Default;
 
     /// <summary>A missing or unreadable file gives the defaults; every value comes back in range.</summary>
     public static VeilSettings Load(string file)
@@ -29,6 +34,9 @@ public sealed class VeilSettings
         settings.Scope = Scopes.Normalize(settings.Scope);
         settings.Chosen ??= [];
         settings.Strength = ScreenVeil.Strength.Clamp(settings.Strength);
+        settings.ButtonSize = ButtonSizes.Normalize(settings.ButtonSize);
+        settings.IdlePercent = ButtonSizes.ClampIdle(settings.IdlePercent);
+        settings.Spot = (settings.Spot ?? ButtonSpot.Default).Normalized();
         return settings;
     }
 

@@ -61,4 +61,24 @@ public class RulesTests
         Assert.Equal((Looks.Dark, Scopes.Own, Strength.Max), (s.Look, s.Scope, s.Strength));
         Assert.Empty(s.Chosen);
     }
+
+    [Fact]
+    public void ButtonPlacementKeepsItsSpotAcrossSizesAndSettlesOnTheNearerEdge()
+    {
+        var area = new PixelRect(0, 0, 1000, 1000);
+        Assert.Equal(new PixelPoint(956, 593), ButtonPlacement.Place(area, 44, ButtonSpot.Default));
+        Assert.Equal(new PixelPoint(0, 593), ButtonPlacement.Place(area, 44, new ButtonSpot { Side = 0.4, Down = double.NaN }));
+        Assert.Equal(new PixelPoint(0, 0), ButtonPlacement.Place(area, 44, new ButtonSpot { Side = 0.4, Down = -3 }));
+
+        var (leftTop, spot) = ButtonPlacement.Settle(area, 44, new PixelPoint(470, 2000));
+        Assert.Equal(new PixelPoint(0, 956), leftTop);
+        Assert.Equal((0.0, 1.0), (spot.Side, spot.Down));
+        Assert.Equal(1, ButtonPlacement.Settle(area, 44, new PixelPoint(480, 10)).Spot.Side);
+        Assert.Equal(0.5, ButtonPlacement.Settle(new PixelRect(0, 0, 100, 30), 44, new PixelPoint(0, 0)).Spot.Down);
+
+        Assert.Equal(new PixelPoint(0, 956), ButtonPlacement.KeepInside(area, 44, new PixelPoint(-50, 5000)));
+        Assert.False(ButtonPlacement.IsDrag(new PixelPoint(0, 0), new PixelPoint(3, 0), 3));
+        Assert.True(ButtonPlacement.IsDrag(new PixelPoint(0, 0), new PixelPoint(3, 1), 3));
+        Assert.Equal(new PixelPoint(88, 0), ButtonPlacement.Glide(new PixelPoint(0, 0), new PixelPoint(100, 0), 0.5));
+    }
 }

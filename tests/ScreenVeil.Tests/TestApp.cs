@@ -21,6 +21,10 @@ internal static class TestApp
         typeof(MessageWindow).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(app.MessageWindow, [message]);
     }
 
+    /// <summary>Calls one of a control's protected event methods, as its window would on input.</summary>
+    public static void Raise(Control control, string method, EventArgs e)
+        => typeof(Control).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(control, [e]);
+
     public static T Find<T>(Control parent, Func<T, bool> match) where T : Control
         => parent.Controls.OfType<T>().FirstOrDefault(match) ?? parent.Controls.Cast<Control>().Select(c => Find(c, match)).First(c => c != null);
 }

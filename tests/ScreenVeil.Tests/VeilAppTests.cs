@@ -86,6 +86,37 @@ public class VeilAppTests
     }
 
     [Fact]
+    public void ButtonClickTogglesAndADragSettlesOnTheNearerEdge()
+    {
+        var app = TestApp.Start();
+        try
+        {
+            var button = app.Button;
+            MouseEventArgs At(int x, int y) => new(MouseButtons.Left, 1, x - button.Left, y - button.Top, 0);
+            void Press(int x, int y, int toX, int toY)
+            {
+                Cursor.Position = new Point(x, y);
+                TestApp.Raise(button, "OnMouseDown", At(x, y));
+                Cursor.Position = new Point(toX, toY);
+                TestApp.Raise(button, "OnMouseMove", At(toX, toY));
+                TestApp.Raise(button, "OnMouseUp", At(toX, toY));
+            }
+            var (cx, cy) = (button.Left + button.Width / 2, button.Top + button.Height / 2);
+            // A press that moves no further than the threshold is still a click.
+            Press(cx, cy, cx + VeilLook.DragThreshold, cy);
+            Assert.True(app.Blurred);
+            Press(cx, cy, cx, cy);
+            Assert.False(app.Blurred);
+
+            Press(cx, cy, 100, 150);
+            Assert.False(app.Blurred);
+            Assert.Equal(0, app.Settings.Spot.Side);
+            Assert.Equal(0, VeilSettings.Load(Path.Combine(VeilApp.Folder, "settings.json")).Spot.Side);
+        }
+        finally { app.Quit(); }
+    }
+
+    [Fact]
     public void UninstallRemovesTheLinkProtocolAndTheSignInEntry()
     {
         LinkProtocol.Register();
