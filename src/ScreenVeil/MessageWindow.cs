@@ -2,7 +2,7 @@ namespace ScreenVeil;
 
 /// <summary>
 /// The app's hidden window: never shown, it is there to be found by name and to take Windows'
-/// messages — links handed over by a new start, display changes and, later, hot keys.
+/// messages — links handed over by a new start, display changes and hot keys.
 /// </summary>
 internal sealed class MessageWindow : Form
 {
@@ -25,6 +25,9 @@ internal sealed class MessageWindow : Form
             case Native.WM_COPYDATA:
                 _app.RunLink(LinkMessage.Read(m));
                 m.Result = new IntPtr(1);
+                return;
+            case Native.WM_HOTKEY:
+                _app.HotKey(m.WParam.ToInt32());
                 return;
             case Native.WM_DISPLAYCHANGE:
                 _app.DisplayChanged();

@@ -51,6 +51,9 @@ internal sealed class SettingsForm : Form
         idle.ValueChanged += (_, _) => Change(() => settings.IdlePercent = ButtonSizes.ClampIdle((int)idle.Value));
         Row("Button when idle (%)", idle);
 
+        HotKeyRow("Blur or show", VeilApp.ToggleHotKey, () => VeilKeys.Describe(settings.ToggleModifiers, settings.ToggleKey));
+        HotKeyRow("Show", VeilApp.ShowHotKey, () => VeilKeys.Describe(settings.ShowModifiers, settings.ShowKey));
+
         var blurNow = new Button { Text = "Blur now", AutoSize = true };
         blurNow.Click += (_, _) => _app.Blur("settings");
         Row("", blurNow);
@@ -60,6 +63,23 @@ internal sealed class SettingsForm : Form
     {
         _table.Controls.Add(new Label { Text = label, AutoSize = true, Anchor = AnchorStyles.Left, Margin = new Padding(3, 8, 12, 3) });
         _table.Controls.Add(control);
+    }
+
+    /// <summary>A box that shows a shortcut and takes a new combination pressed in it, with the reason beneath when it is refused.</summary>
+    private void HotKeyRow(string label, int id, Func<string> describe)
+    {
+        var box = new TextBox { Text = describe(), Width = 260, ShortcutsEnabled = false };
+        var why = new Label { AutoSize = true, MaximumSize = new Size(260, 0), ForeColor = Color.Firebrick };
+        box.KeyDown += (_, e) =>
+        {
+            e.SuppressKeyPress = true;
+            if (e.KeyCode is Keys.ShiftKey or Keys.ControlKey or Keys.Menu or Keys.LWin or Keys.RWin) return;
+            var modifiers = (e.Control ? VeilKeys.ModControl : 0) | (e.Alt ? VeilKeys.ModAlt : 0) | (e.Shift ? VeilKeys.ModShift : 0);
+            why.Text = _app.ChangeHotKey(id, modifiers, (uint)e.KeyCode) ?? "";
+            box.Text = describe();
+        };
+        Row(label, box);
+        Row("", why);
     }
 
     private static ComboBox Choices(IEnumerable<string> titles, int selected)

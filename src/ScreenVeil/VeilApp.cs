@@ -6,6 +6,9 @@ namespace ScreenVeil;
 /// </summary>
 internal sealed class VeilApp : ApplicationContext
 {
+    /// <summary>The ids the two shortcuts are registered under.</summary>
+    public const int ToggleHotKey = 1, ShowHotKey = 2;
+
     /// <summary>Where the settings are kept.</summary>
     internal static string Folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ScreenVeil");
 
@@ -22,6 +25,8 @@ internal sealed class VeilApp : ApplicationContext
         Settings = VeilSettings.Load(SettingsFile);
         MessageWindow = new MessageWindow(this);
         LinkProtocol.Register();
+        Native.RegisterHotKey(MessageWindow.Handle, ToggleHotKey, Settings.ToggleModifiers | VeilKeys.ModNoRepeat, Settings.ToggleKey);
+        Native.RegisterHotKey(MessageWindow.Handle, ShowHotKey, Settings.ShowModifiers | VeilKeys.ModNoRepeat, Settings.ShowKey);
 
         _blurItem = new ToolStripMenuItem("Blur screens", null, (_, _) => Toggle("menu"));
         var menu = new ContextMenuStrip();
@@ -79,6 +84,31 @@ internal sealed class VeilApp : ApplicationContext
         }
     }
 
+    /// <summary>A shortcut pressed: the first toggles the veil, the second shows the screens.</summary>
+    public void HotKey(int id)
+    {
+        if (id == ToggleHotKey) Toggle("key");
+        else if (id == ShowHotKey) Show();
+    }
+
+    /// <summary>Takes a new combination for a shortcut; null when taken, else why not, and the old one stays.</summary>
+    public string? ChangeHotKey(int id, uint modifiers, uint key)
+    {
+        if (!VeilKeys.Usable(modifiers, key))
+            return "Use Ctrl, Alt or Windows with a letter, a digit, a function key, ` or Space.";
+        var (oldModifiers, oldKey) = id == ToggleHotKey ? (Settings.ToggleModifiers, Settings.ToggleKey) : (Settings.ShowModifiers, Settings.ShowKey);
+        Native.UnregisterHotKey(MessageWindow.Handle, id);
+        if (!Native.RegisterHotKey(MessageWindow.Handle, id, modifiers | VeilKeys.ModNoRepeat, key))
+        {
+            Native.RegisterHotKey(MessageWindow.Handle, id, oldModifiers | VeilKeys.ModNoRepeat, oldKey);
+            return $"{VeilKeys.Describe(modifiers, key)} is in use by another program.";
+        }
+        if (id == ToggleHotKey) (Settings.ToggleModifiers, Settings.ToggleKey) = (modifiers, key);
+        else (Settings.ShowModifiers, Settings.ShowKey) = (modifiers, key);
+        SettingsChanged();
+        return null;
+    }
+
     /// <summary>A change made in the settings window: kept at once, and an up veil takes it at once.</summary>
     public void SettingsChanged()
     {
@@ -105,6 +135,8 @@ internal sealed class VeilApp : ApplicationContext
     {
         Show();
         Settings.Save(SettingsFile);
+        Native.UnregisterHotKey(MessageWindow.Handle, ToggleHotKey);
+        Native.UnregisterHotKey(MessageWindow.Handle, ShowHotKey);
         _tray.Visible = false;
         _tray.Dispose();
         Button.Close();

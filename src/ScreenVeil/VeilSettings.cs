@@ -16,6 +16,11 @@ public sealed class VeilSettings
     /// <summary>How solid the floating button draws while idle, in percent.</summary>
     public int IdlePercent { get; set; } = (int)Math.Round(VeilLook.IdleOpacity * 100);
     public ButtonSpot Spot { get; set; } = ButtonSpot.Default;
+    /// <summary>The two shortcuts, as VeilKeys names them.</summary>
+    public uint ToggleModifiers { get; set; } = VeilKeys.ToggleModifiers;
+    public uint ToggleKey { get; set; } = VeilKeys.ToggleKey;
+    public uint ShowModifiers { get; set; } = VeilKeys.ModControl;
+    public uint ShowKey { get; set; } = VeilKeys.EscapeKey;
 
     /// <summary>A missing or unreadable file gives the defaults; every value comes back in range.</summary>
     public static VeilSettings Load(string file)

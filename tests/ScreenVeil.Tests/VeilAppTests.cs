@@ -117,6 +117,27 @@ public class VeilAppTests
     }
 
     [Fact]
+    public void HotKeysToggleAndShowAndARefusedCombinationLeavesTheOldOne()
+    {
+        var app = TestApp.Start();
+        try
+        {
+            TestApp.Send(app, Native.WM_HOTKEY, new IntPtr(VeilApp.ToggleHotKey), IntPtr.Zero);
+            Assert.True(app.Blurred);
+            TestApp.Send(app, Native.WM_HOTKEY, new IntPtr(VeilApp.ShowHotKey), IntPtr.Zero);
+            Assert.False(app.Blurred);
+            TestApp.Send(app, Native.WM_HOTKEY, new IntPtr(VeilApp.ShowHotKey), IntPtr.Zero);
+            Assert.False(app.Blurred);
+
+            Assert.NotNull(app.ChangeHotKey(VeilApp.ToggleHotKey, VeilKeys.ModShift, 'B'));
+            Assert.Equal("Ctrl+Alt+B", VeilKeys.Describe(app.Settings.ToggleModifiers, app.Settings.ToggleKey));
+            Assert.Null(app.ChangeHotKey(VeilApp.ShowHotKey, VeilKeys.ModWin | VeilKeys.ModShift, 0x70));
+            Assert.Equal("Shift+Windows+F1", VeilKeys.Describe(app.Settings.ShowModifiers, app.Settings.ShowKey));
+        }
+        finally { app.Quit(); }
+    }
+
+    [Fact]
     public void UninstallRemovesTheLinkProtocolAndTheSignInEntry()
     {
         LinkProtocol.Register();
