@@ -4,9 +4,13 @@ namespace ScreenVeil;
 internal sealed class SettingsForm : Form
 {
     private static readonly string[] ScopeOrder = [Scopes.All, Scopes.Own, Scopes.Chosen];
+    private static readonly string[] SensitivityOrder = [Sensitivity.Maximum, Sensitivity.Balanced, Sensitivity.Strict];
 
     private readonly VeilApp _app;
     private readonly TableLayoutPanel _table = new() { ColumnCount = 2, AutoSize = true, Dock = DockStyle.Fill, Padding = new Padding(12) };
+    private readonly ComboBox _cameras = new() { DropDownStyle = ComboBoxStyle.DropDownList, Width = 260 };
+    private readonly List<string> _cameraIds = [""];
+    private readonly Label _cameraStatus = new() { AutoSize = true, MaximumSize = new Size(260, 0) };
     private readonly CheckedListBox _screens = new() { CheckOnClick = true, Height = 60, Width = 260 };
 
     public SettingsForm(VeilApp app)
@@ -54,6 +58,36 @@ internal sealed class SettingsForm : Form
         HotKeyRow("Blur or show", VeilApp.ToggleHotKey, () => VeilKeys.Describe(settings.ToggleModifiers, settings.ToggleKey));
         HotKeyRow("Show", VeilApp.ShowHotKey, () => VeilKeys.Describe(settings.ShowModifiers, settings.ShowKey));
 
+        var watch = new CheckBox { Text = "Watch with the camera", Checked = settings.Camera, AutoSize = true };
+        watch.CheckedChanged += (_, _) => Change(() => settings.Camera = watch.Checked, camera: true);
+        Row("Camera", watch);
+        _cameras.Items.Add("Any camera");
+        _cameras.SelectedIndex = 0;
+        _cameras.SelectedIndexChanged += (_, _) => Change(() => settings.CameraId = _cameraIds[_cameras.SelectedIndex], camera: true);
+        Row("", _cameras);
+
+        var sensitivity = Choices(SensitivityOrder.Select(Sensitivity.Title), Array.IndexOf(SensitivityOrder, settings.Sensitivity));
+        var detail = new Label { Text = Sensitivity.Detail(settings.Sensitivity), AutoSize = true, MaximumSize = new Size(260, 0) };
+        sensitivity.SelectedIndexChanged += (_, _) => Change(() =>
+        {
+            settings.Sensitivity = SensitivityOrder[sensitivity.SelectedIndex];
+            detail.Text = Sensitivity.Detail(settings.Sensitivity);
+        });
+        Row("Sensitivity", sensitivity);
+        Row("", detail);
+
+        var showAgain = new CheckBox { Text = "Show the screens again when they leave", Checked = settings.ShowAgain, AutoSize = true };
+        showAgain.CheckedChanged += (_, _) => Change(() => settings.ShowAgain = showAgain.Checked);
+        Row("", showAgain);
+        var cover = new CheckBox { Text = "Covering the camera blurs or shows the screens", Checked = settings.CoverGesture, AutoSize = true };
+        cover.CheckedChanged += (_, _) => Change(() => settings.CoverGesture = cover.Checked);
+        Row("", cover);
+        Row("", _cameraStatus);
+        CameraChanged();
+        _app.Camera.Changed += CameraChanged;
+        FormClosed += (_, _) => _app.Camera.Changed -= CameraChanged;
+        ListCameras();
+
         var blurNow = new Button { Text = "Blur now", AutoSize = true };
         blurNow.Click += (_, _) => _app.Blur("settings");
         Row("", blurNow);
@@ -90,9 +124,24 @@ internal sealed class SettingsForm : Form
         return box;
     }
 
-    private void Change(Action change)
+    private void Change(Action change, bool camera = false)
     {
         change();
         _app.SettingsChanged();
+        if (camera) _app.WatchCamera();
+    }
+
+    private void CameraChanged() => _cameraStatus.Text = _app.Camera.StatusText;
+
+    /// <summary>Fills the camera list once the cameras are known, with the chosen one selected.</summary>
+    private async void ListCameras()
+    {
+        foreach (var (id, name) in await CameraWatch.CamerasAsync())
+        {
+            _cameraIds.Add(id);
+            _cameras.Items.Add(name);
+        }
+        var chosen = _cameraIds.IndexOf(_app.Settings.CameraId);
+        if (chosen > 0) _cameras.SelectedIndex = chosen;
     }
 }

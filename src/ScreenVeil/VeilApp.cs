@@ -33,6 +33,9 @@ internal sealed class VeilApp : ApplicationContext
         menu.Items.AddRange([_blurItem, new ToolStripMenuItem("Settings…", null, (_, _) => ShowSettings()),
             new ToolStripSeparator(), new ToolStripMenuItem("Quit", null, (_, _) => Quit())]);
         menu.Opening += (_, _) => _blurItem.Text = Blurred ? "Show screens" : "Blur screens";
+        Camera = new CameraWatch(new WindowsFormsSynchronizationContext());
+        Camera.Decided += Decided;
+        WatchCamera();
         Button = new ButtonWindow(this);
         Button.Show();
         _tray = new NotifyIcon { Icon = Glyph(SystemState.TaskbarIsLight()), Text = "Screen Veil", ContextMenuStrip = menu, Visible = true };
@@ -44,6 +47,7 @@ internal sealed class VeilApp : ApplicationContext
     public MessageWindow MessageWindow { get; }
     public bool Blurred { get; private set; }
     public ButtonWindow Button { get; }
+    public CameraWatch Camera { get; }
     /// <summary>The veil's windows, one or two layers a screen, while the screens are blurred.</summary>
     public IReadOnlyList<VeilWindow> Veils => _veils;
 
@@ -55,6 +59,7 @@ internal sealed class VeilApp : ApplicationContext
         Blurred = true;
         Lay(BlurPlan.Candidates(SystemState.Read()));
         Button.Invalidate();
+        Camera.ScreensBlurred(true);
     }
 
     public void Show()
@@ -63,6 +68,7 @@ internal sealed class VeilApp : ApplicationContext
         Blurred = false;
         Lift();
         Button.Invalidate();
+        Camera.ScreensBlurred(false);
     }
 
     public void Toggle(string how)
@@ -81,6 +87,23 @@ internal sealed class VeilApp : ApplicationContext
             case "blur": Blur("link"); break;
             case "show": Show(); break;
             case "toggle": Toggle("link"); break;
+        }
+    }
+
+    /// <summary>Starts the camera on the camera chosen while watching is on in settings, else stops it.</summary>
+    public void WatchCamera()
+    {
+        Camera.Configure(Settings.Sensitivity, Settings.ShowAgain, Settings.CoverGesture);
+        _ = Settings.Camera ? Camera.StartAsync(Settings.CameraId) : Camera.StopAsync();
+    }
+
+    private void Decided(WatchDecision decision)
+    {
+        switch (decision)
+        {
+            case WatchDecision.Blur: Blur("camera"); break;
+            case WatchDecision.Show: Show(); break;
+            case WatchDecision.Toggle: Toggle("gesture"); break;
         }
     }
 
@@ -115,6 +138,7 @@ internal sealed class VeilApp : ApplicationContext
         Settings.Save(SettingsFile);
         if (Blurred) Lay(BlurPlan.Candidates(SystemState.Read()));
         Button.Place();
+        Camera.Configure(Settings.Sensitivity, Settings.ShowAgain, Settings.CoverGesture);
     }
 
     public void DisplayChanged()
@@ -140,6 +164,7 @@ internal sealed class VeilApp : ApplicationContext
         _tray.Visible = false;
         _tray.Dispose();
         Button.Close();
+        Camera.Dispose();
         ExitThread();
     }
 

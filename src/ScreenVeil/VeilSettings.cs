@@ -21,6 +21,12 @@ public sealed class VeilSettings
     public uint ToggleKey { get; set; } = VeilKeys.ToggleKey;
     public uint ShowModifiers { get; set; } = VeilKeys.ModControl;
     public uint ShowKey { get; set; } = VeilKeys.EscapeKey;
+    /// <summary>Camera watching: on or off, which camera (empty takes any), and how it judges.</summary>
+    public bool Camera { get; set; }
+    public string CameraId { get; set; } = "";
+    public string Sensitivity { get; set; } = ScreenVeil.Sensitivity.Maximum;
+    public bool ShowAgain { get; set; } = true;
+    public bool CoverGesture { get; set; }
 
     /// <summary>A missing or unreadable file gives the defaults; every value comes back in range.</summary>
     public static VeilSettings Load(string file)
@@ -42,6 +48,8 @@ public sealed class VeilSettings
         settings.ButtonSize = ButtonSizes.Normalize(settings.ButtonSize);
         settings.IdlePercent = ButtonSizes.ClampIdle(settings.IdlePercent);
         settings.Spot = (settings.Spot ?? ButtonSpot.Default).Normalized();
+        settings.CameraId ??= "";
+        settings.Sensitivity = ScreenVeil.Sensitivity.Normalize(settings.Sensitivity);
         return settings;
     }
 

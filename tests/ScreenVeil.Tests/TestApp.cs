@@ -25,6 +25,18 @@ internal static class TestApp
     public static void Raise(Control control, string method, EventArgs e)
         => typeof(Control).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(control, [e]);
 
+    /// <summary>Runs the window messages until the condition holds or five seconds have passed.</summary>
+    public static bool PumpUntil(Func<bool> condition)
+    {
+        var until = DateTime.UtcNow.AddSeconds(5);
+        while (!condition() && DateTime.UtcNow < until)
+        {
+            Application.DoEvents();
+            Thread.Sleep(20);
+        }
+        return condition();
+    }
+
     public static T Find<T>(Control parent, Func<T, bool> match) where T : Control
         => parent.Controls.OfType<T>().FirstOrDefault(match) ?? parent.Controls.Cast<Control>().Select(c => Find(c, match)).First(c => c != null);
 }

@@ -138,6 +138,35 @@ public class VeilAppTests
     }
 
     [Fact]
+    public void SomeoneElseBeforeTheCameraVeilsTheScreens()
+    {
+        var picture = Path.Combine(Path.GetTempPath(), "ScreenVeil.Tests", "camera.png");
+        using (var frame = new Bitmap(320, 240))
+        using (var g = Graphics.FromImage(frame))
+        {
+            g.Clear(Color.Gray);
+            g.FillRectangle(Brushes.White, 110, 60, 100, 120);
+            g.FillRectangle(Brushes.White, 10, 20, 40, 40);
+            Directory.CreateDirectory(Path.GetDirectoryName(picture)!);
+            frame.Save(picture);
+        }
+        Environment.SetEnvironmentVariable("SCREENVEIL_CAMERA", picture);
+        var app = TestApp.Start();
+        try
+        {
+            app.Settings.Camera = true;
+            app.WatchCamera();
+            Assert.True(TestApp.PumpUntil(() => app.Blurred));
+            Assert.Equal(1, app.Camera.Others);
+        }
+        finally
+        {
+            app.Quit();
+            Environment.SetEnvironmentVariable("SCREENVEIL_CAMERA", null);
+        }
+    }
+
+    [Fact]
     public void UninstallRemovesTheLinkProtocolAndTheSignInEntry()
     {
         LinkProtocol.Register();
