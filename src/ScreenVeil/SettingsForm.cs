@@ -58,9 +58,7 @@ internal sealed class SettingsForm : Form
         HotKeyRow("Blur or show", VeilApp.ToggleHotKey, () => VeilKeys.Describe(settings.ToggleModifiers, settings.ToggleKey));
         HotKeyRow("Show", VeilApp.ShowHotKey, () => VeilKeys.Describe(settings.ShowModifiers, settings.ShowKey));
 
-        var watch = new CheckBox { Text = "Watch with the camera", Checked = settings.Camera, AutoSize = true };
-        watch.CheckedChanged += (_, _) => Change(() => settings.Camera = watch.Checked, camera: true);
-        Row("Camera", watch);
+        CheckRow("Camera", "Watch with the camera", settings.Camera, on => settings.Camera = on, camera: true);
         _cameras.Items.Add("Any camera");
         _cameras.SelectedIndex = 0;
         _cameras.SelectedIndexChanged += (_, _) => Change(() => settings.CameraId = _cameraIds[_cameras.SelectedIndex], camera: true);
@@ -76,17 +74,17 @@ internal sealed class SettingsForm : Form
         Row("Sensitivity", sensitivity);
         Row("", detail);
 
-        var showAgain = new CheckBox { Text = "Show the screens again when they leave", Checked = settings.ShowAgain, AutoSize = true };
-        showAgain.CheckedChanged += (_, _) => Change(() => settings.ShowAgain = showAgain.Checked);
-        Row("", showAgain);
-        var cover = new CheckBox { Text = "Covering the camera blurs or shows the screens", Checked = settings.CoverGesture, AutoSize = true };
-        cover.CheckedChanged += (_, _) => Change(() => settings.CoverGesture = cover.Checked);
-        Row("", cover);
+        CheckRow("", "Show the screens again when they leave", settings.ShowAgain, on => settings.ShowAgain = on);
+        CheckRow("", "Covering the camera blurs or shows the screens", settings.CoverGesture, on => settings.CoverGesture = on);
         Row("", _cameraStatus);
         CameraChanged();
         _app.Camera.Changed += CameraChanged;
         FormClosed += (_, _) => _app.Camera.Changed -= CameraChanged;
         ListCameras();
+
+        CheckRow("Sound", "Mute the speakers", settings.Mute, on => settings.Mute = on);
+        CheckRow("", "Pause what is playing", settings.Pause, on => settings.Pause = on);
+        CheckRow("", "Play it again afterwards", settings.PlayAgain, on => settings.PlayAgain = on);
 
         var blurNow = new Button { Text = "Blur now", AutoSize = true };
         blurNow.Click += (_, _) => _app.Blur("settings");
@@ -114,6 +112,13 @@ internal sealed class SettingsForm : Form
         };
         Row(label, box);
         Row("", why);
+    }
+
+    private void CheckRow(string label, string text, bool on, Action<bool> set, bool camera = false)
+    {
+        var box = new CheckBox { Text = text, Checked = on, AutoSize = true };
+        box.CheckedChanged += (_, _) => Change(() => set(box.Checked), camera);
+        Row(label, box);
     }
 
     private static ComboBox Choices(IEnumerable<string> titles, int selected)

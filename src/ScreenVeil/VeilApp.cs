@@ -33,7 +33,21 @@ internal sealed class VeilApp : ApplicationContext
         menu.Items.AddRange([_blurItem, new ToolStripMenuItem("Settings…", null, (_, _) => ShowSettings()),
             new ToolStripSeparator(), new ToolStripMenuItem("Quit", null, (_, _) => Quit())]);
         menu.Opening += (_, _) => _blurItem.Text = Blurred ? "Show screens" : "Blur screens";
-        Camera = new CameraWatch(new WindowsFormsSynchronizationContext());
+        var ui = new WindowsFormsSynchronizationContext();
+        Sound = new BlurSound(new SpeakerMute(), new MediaSessions());
+        Sound.MutedDeviceChanged += device => ui.Post(_ =>
+        {
+            Settings.MutedDevice = device;
+            Settings.Save(SettingsFile);
+        }, null);
+        // A device that a run which died left muted is given back.
+        if (Settings.MutedDevice is { } left)
+        {
+            Sound.Recover(left);
+            Settings.MutedDevice = null;
+            Settings.Save(SettingsFile);
+        }
+        Camera = new CameraWatch(ui);
         Camera.Decided += Decided;
         WatchCamera();
         Button = new ButtonWindow(this);
@@ -48,6 +62,7 @@ internal sealed class VeilApp : ApplicationContext
     public bool Blurred { get; private set; }
     public ButtonWindow Button { get; }
     public CameraWatch Camera { get; }
+    public BlurSound Sound { get; }
     /// <summary>The veil's windows, one or two layers a screen, while the screens are blurred.</summary>
     public IReadOnlyList<VeilWindow> Veils => _veils;
 
@@ -60,6 +75,7 @@ internal sealed class VeilApp : ApplicationContext
         Lay(BlurPlan.Candidates(SystemState.Read()));
         Button.Invalidate();
         Camera.ScreensBlurred(true);
+        Sound.Blurred(new SoundChoices(Settings.Mute, Settings.Pause, Settings.PlayAgain), how);
     }
 
     public void Show()
@@ -69,6 +85,7 @@ internal sealed class VeilApp : ApplicationContext
         Lift();
         Button.Invalidate();
         Camera.ScreensBlurred(false);
+        Sound.Shown(Settings.PlayAgain);
     }
 
     public void Toggle(string how)
@@ -158,6 +175,8 @@ internal sealed class VeilApp : ApplicationContext
     public void Quit()
     {
         Show();
+        Sound.WhenIdle().Wait(TimeSpan.FromSeconds(5));
+        Settings.MutedDevice = Sound.MutedDevice;
         Settings.Save(SettingsFile);
         Native.UnregisterHotKey(MessageWindow.Handle, ToggleHotKey);
         Native.UnregisterHotKey(MessageWindow.Handle, ShowHotKey);

@@ -27,6 +27,11 @@ public sealed class VeilSettings
     public string Sensitivity { get; set; } = ScreenVeil.Sensitivity.Maximum;
     public bool ShowAgain { get; set; } = true;
     public bool CoverGesture { get; set; }
+    /// <summary>What a veil quiets, and the device it muted and has not given back yet.</summary>
+    public bool Mute { get; set; } = true;
+    public bool Pause { get; set; } = true;
+    public bool PlayAgain { get; set; } = true;
+    public string? MutedDevice { get; set; }
 
     /// <summary>A missing or unreadable file gives the defaults; every value comes back in range.</summary>
     public static VeilSettings Load(string file)
