@@ -88,7 +88,13 @@ internal sealed class SettingsForm : Form
 
         var blurNow = new Button { Text = "Blur now", AutoSize = true };
         blurNow.Click += (_, _) => _app.Blur("settings");
-        Row("", blurNow);
+        var report = new Button { Text = "Activity report…", AutoSize = true };
+        report.Click += (_, _) => _app.Report();
+        var clear = new Button { Text = "Clear history", AutoSize = true };
+        clear.Click += (_, _) => _app.Log.Clear();
+        var buttons = new FlowLayoutPanel { AutoSize = true };
+        buttons.Controls.AddRange([blurNow, report, clear]);
+        Row("", buttons);
     }
 
     private void Row(string label, Control control)

@@ -1,3 +1,6 @@
+using System.ComponentModel;
+using System.Diagnostics;
+
 namespace ScreenVeil;
 
 /// <summary>
@@ -9,7 +12,7 @@ internal sealed class VeilApp : ApplicationContext
     /// <summary>The ids the two shortcuts are registered under.</summary>
     public const int ToggleHotKey = 1, ShowHotKey = 2;
 
-    /// <summary>Where the settings are kept.</summary>
+    /// <summary>Where the settings and the history are kept.</summary>
     internal static string Folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ScreenVeil");
 
     private readonly NotifyIcon _tray;
@@ -23,6 +26,7 @@ internal sealed class VeilApp : ApplicationContext
     {
         Current = this;
         Settings = VeilSettings.Load(SettingsFile);
+        Log = new ActivityLog(Path.Combine(Folder, "history.json"));
         MessageWindow = new MessageWindow(this);
         LinkProtocol.Register();
         Native.RegisterHotKey(MessageWindow.Handle, ToggleHotKey, Settings.ToggleModifiers | VeilKeys.ModNoRepeat, Settings.ToggleKey);
@@ -30,7 +34,8 @@ internal sealed class VeilApp : ApplicationContext
 
         _blurItem = new ToolStripMenuItem("Blur screens", null, (_, _) => Toggle("menu"));
         var menu = new ContextMenuStrip();
-        menu.Items.AddRange([_blurItem, new ToolStripMenuItem("Settings…", null, (_, _) => ShowSettings()),
+        menu.Items.AddRange([_blurItem, new ToolStripMenuItem("Activity report…", null, (_, _) => Report()),
+            new ToolStripMenuItem("Settings…", null, (_, _) => ShowSettings()),
             new ToolStripSeparator(), new ToolStripMenuItem("Quit", null, (_, _) => Quit())]);
         menu.Opening += (_, _) => _blurItem.Text = Blurred ? "Show screens" : "Blur screens";
         var ui = new WindowsFormsSynchronizationContext();
@@ -63,6 +68,7 @@ internal sealed class VeilApp : ApplicationContext
     public ButtonWindow Button { get; }
     public CameraWatch Camera { get; }
     public BlurSound Sound { get; }
+    public ActivityLog Log { get; }
     /// <summary>The veil's windows, one or two layers a screen, while the screens are blurred.</summary>
     public IReadOnlyList<VeilWindow> Veils => _veils;
 
@@ -76,6 +82,7 @@ internal sealed class VeilApp : ApplicationContext
         Button.Invalidate();
         Camera.ScreensBlurred(true);
         Sound.Blurred(new SoundChoices(Settings.Mute, Settings.Pause, Settings.PlayAgain), how);
+        Log.Started(DateTime.Now, how);
     }
 
     public void Show()
@@ -86,6 +93,7 @@ internal sealed class VeilApp : ApplicationContext
         Button.Invalidate();
         Camera.ScreensBlurred(false);
         Sound.Shown(Settings.PlayAgain);
+        Log.Ended(DateTime.Now);
     }
 
     public void Toggle(string how)
@@ -104,7 +112,18 @@ internal sealed class VeilApp : ApplicationContext
             case "blur": Blur("link"); break;
             case "show": Show(); break;
             case "toggle": Toggle("link"); break;
+            case "report": Report(); break;
         }
+    }
+
+    /// <summary>Writes the last week's activity to a PDF in the temp folder and opens it; the file's path.</summary>
+    public string Report()
+    {
+        var file = Path.Combine(Path.GetTempPath(), $"Screen Veil report {DateTime.Now:yyyy-MM-dd HH-mm-ss}.pdf");
+        File.WriteAllBytes(file, Log.Report(DateTime.Now, 7, Environment.MachineName));
+        try { Process.Start(new ProcessStartInfo(file) { UseShellExecute = true }); }
+        catch (Win32Exception) { } // nothing here opens a PDF; the file is still written
+        return file;
     }
 
     /// <summary>Starts the camera on the camera chosen while watching is on in settings, else stops it.</summary>

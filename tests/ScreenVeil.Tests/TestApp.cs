@@ -37,6 +37,7 @@ internal static class TestApp
         return condition();
     }
 
-    public static T Find<T>(Control parent, Func<T, bool> match) where T : Control
-        => parent.Controls.OfType<T>().FirstOrDefault(match) ?? parent.Controls.Cast<Control>().Select(c => Find(c, match)).First(c => c != null);
+    public static T Find<T>(Control parent, Func<T, bool> match) where T : Control => All(parent).OfType<T>().First(match);
+
+    private static IEnumerable<Control> All(Control parent) => parent.Controls.Cast<Control>().SelectMany(c => All(c).Prepend(c));
 }
