@@ -1,5 +1,7 @@
 using System.ComponentModel;
 using System.Diagnostics;
+using System.Drawing.Imaging;
+using System.Runtime.InteropServices;
 
 namespace ScreenVeil;
 
@@ -59,7 +61,7 @@ internal sealed class VeilApp : ApplicationContext
         Button.Show();
         _tray = new NotifyIcon { Icon = Glyph(SystemState.TaskbarIsLight()), Text = "Screen Veil", ContextMenuStrip = menu, Visible = true };
 
-        if (!startup) MessageWindow.BeginInvoke(new Action(ShowSettings));
+        MessageWindow.BeginInvoke(new Action(() => Started(startup, blurProbe, hangTest)));
     }
 
     public VeilSettings Settings { get; }
@@ -74,11 +76,35 @@ internal sealed class VeilApp : ApplicationContext
 
     private static string SettingsFile => Path.Combine(Folder, "settings.json");
 
+    /// <summary>Once the message loop runs: the hang guard, then what the start asked for.</summary>
+    private void Started(bool startup, bool blurProbe, bool hangTest)
+    {
+        _ = new HangGuard(MessageWindow, () => Blurred, () =>
+        {
+            Unveil();
+            Process.GetCurrentProcess().Kill();
+        });
+        if (!startup) ShowSettings();
+        if (blurProbe) TellBlurCheck();
+        if (hangTest)
+        {
+            // The hang test: veiled, and a UI thread that never answers again.
+            Blurred = true;
+            Lay(Recipes());
+            Application.DoEvents();
+            Thread.Sleep(Timeout.Infinite);
+        }
+    }
+
+    /// <summary>The recipes to try, the one the blur check verified first.</summary>
+    private IReadOnlyList<BlurRecipe> Recipes()
+        => BlurPlan.Candidates(SystemState.Read(), BlurRecipe.TryParse(Settings.Verified, out var verified) ? verified : null);
+
     public void Blur(string how)
     {
         if (Blurred) return;
         Blurred = true;
-        Lay(BlurPlan.Candidates(SystemState.Read()));
+        Lay(Recipes());
         Button.Invalidate();
         Camera.ScreensBlurred(true);
         Sound.Blurred(new SoundChoices(Settings.Mute, Settings.Pause, Settings.PlayAgain), how);
@@ -114,6 +140,64 @@ internal sealed class VeilApp : ApplicationContext
             case "toggle": Toggle("link"); break;
             case "report": Report(); break;
         }
+    }
+
+    private async void TellBlurCheck()
+        => MessageBox.Show(await CheckBlur(Probe), "Screen Veil blur check", MessageBoxButtons.OK, MessageBoxIcon.Information);
+
+    /// <summary>
+    /// The blur check: each recipe offered here in turn, until one is seen to blur, which is kept as the
+    /// verified one. A screen too plain to tell stops the check with nothing kept. What it found, in words.
+    /// </summary>
+    public async Task<string> CheckBlur(Func<BlurRecipe, Task<ProbeVerdict>> probe)
+    {
+        var conditions = SystemState.Read();
+        foreach (var recipe in BlurPlan.Candidates(conditions))
+        {
+            switch (await probe(recipe))
+            {
+                case ProbeVerdict.Blurred:
+                    Settings.Verified = recipe.ToString();
+                    Settings.Save(SettingsFile);
+                    return $"The veil was seen to work here with the {BlurPlan.Name(recipe)}."
+                        + (BlurPlan.SolidReason(conditions) is { } why ? $" Blur can't be used because {why}." : "");
+                case ProbeVerdict.Unsure:
+                    return "The screen showed too little to tell whether the veil works. Put something detailed on the screen and check again.";
+            }
+        }
+        return "No way of veiling was seen to work here.";
+    }
+
+    /// <summary>Veils the screens with one recipe and compares the most detailed patch of the primary screen before and after.</summary>
+    public async Task<ProbeVerdict> Probe(BlurRecipe recipe)
+    {
+        var screen = Screens.All().FirstOrDefault(s => s.Primary);
+        if (screen is null) return ProbeVerdict.Unsure;
+        var patches = new List<PixelRect>();
+        for (var y = screen.Bounds.Top; y + BlurProbe.PatchHeight <= screen.Bounds.Bottom; y += BlurProbe.PatchHeight)
+            for (var x = screen.Bounds.Left; x + BlurProbe.PatchWidth <= screen.Bounds.Right; x += BlurProbe.PatchWidth)
+                patches.Add(new PixelRect(x, y, BlurProbe.PatchWidth, BlurProbe.PatchHeight));
+        var details = patches.Select(p => BlurProbe.Detail(Capture(p), p.Width, p.Height)).ToList();
+        var best = BlurProbe.BestPatch(details);
+        if (best < 0) return ProbeVerdict.Unsure;
+
+        Lay([recipe]);
+        await Task.Delay(BlurProbe.WaitMilliseconds);
+        var after = Capture(patches[best]);
+        Lift();
+        return BlurProbe.Judge(details[best], BlurProbe.Detail(after, BlurProbe.PatchWidth, BlurProbe.PatchHeight), BlurProbe.IsBlank(after));
+    }
+
+    private static uint[] Capture(PixelRect patch)
+    {
+        using var bitmap = new Bitmap(patch.Width, patch.Height, PixelFormat.Format32bppArgb);
+        using (var g = Graphics.FromImage(bitmap))
+            g.CopyFromScreen(patch.Left, patch.Top, 0, 0, bitmap.Size);
+        var data = bitmap.LockBits(new Rectangle(Point.Empty, bitmap.Size), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
+        var pixels = new int[patch.Width * patch.Height];
+        Marshal.Copy(data.Scan0, pixels, 0, pixels.Length);
+        bitmap.UnlockBits(data);
+        return Array.ConvertAll(pixels, p => unchecked((uint)p));
     }
 
     /// <summary>Writes the last week's activity to a PDF in the temp folder and opens it; the file's path.</summary>
@@ -172,7 +256,7 @@ internal sealed class VeilApp : ApplicationContext
     public void SettingsChanged()
     {
         Settings.Save(SettingsFile);
-        if (Blurred) Lay(BlurPlan.Candidates(SystemState.Read()));
+        if (Blurred) Lay(Recipes());
         Button.Place();
         Camera.Configure(Settings.Sensitivity, Settings.ShowAgain, Settings.CoverGesture);
     }
@@ -180,7 +264,7 @@ internal sealed class VeilApp : ApplicationContext
     public void DisplayChanged()
     {
         Screens.Invalidate();
-        if (Blurred) Lay(BlurPlan.Candidates(SystemState.Read()));
+        if (Blurred) Lay(Recipes());
         Button.Place();
     }
 

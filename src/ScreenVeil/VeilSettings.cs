@@ -11,6 +11,8 @@ public sealed class VeilSettings
     /// <summary>The screens' keys that the "chosen" scope covers.</summary>
     public List<string> Chosen { get; set; } = [];
     public int Strength { get; set; } = ScreenVeil.Strength.Default;
+    /// <summary>The recipe the blur check saw working, as BlurRecipe writes it; null before any check.</summary>
+    public string? Verified { get; set; }
     /// <summary>The floating button's size, as ButtonSizes numbers it.</summary>
     public int ButtonSize { get; set; } = 1;
     /// <summary>How solid the floating button draws while idle, in percent.</summary>
