@@ -7,7 +7,7 @@ namespace ScreenVeil;
 /// The floating button: a small round window above the veil. A click toggles the veil; a press
 /// that moves is a drag, and on release the button glides to the nearer edge. Left alone, it dims.
 /// </summary>
-internal sealed class ButtonWindow : Form
+internal sealed class ButtonWindow : OverlayWindow
 {
     private readonly VeilApp _app;
     private readonly Stopwatch _clock = Stopwatch.StartNew();
@@ -22,27 +22,11 @@ internal sealed class ButtonWindow : Form
     public ButtonWindow(VeilApp app)
     {
         _app = app;
-        FormBorderStyle = FormBorderStyle.None;
-        ShowInTaskbar = false;
-        TopMost = true;
-        StartPosition = FormStartPosition.Manual;
         Text = "Screen Veil button";
         BackColor = Color.FromArgb(0x1C, 0x20, 0x29);
         DoubleBuffered = true;
         _timer.Tick += (_, _) => Animate();
         Place();
-    }
-
-    protected override bool ShowWithoutActivation => true;
-
-    protected override CreateParams CreateParams
-    {
-        get
-        {
-            var p = base.CreateParams;
-            p.ExStyle |= Native.WS_EX_TOPMOST | Native.WS_EX_TOOLWINDOW | Native.WS_EX_NOACTIVATE;
-            return p;
-        }
     }
 
     /// <summary>The primary screen's work area, pulled in by the edge margin.</summary>

@@ -2,8 +2,8 @@ using System.Runtime.InteropServices;
 
 namespace ScreenVeil;
 
-/// <summary>One layer of the veil over one screen: borderless, topmost, out of the taskbar, never taking focus.</summary>
-internal sealed class VeilWindow : Form
+/// <summary>One layer of the veil over one screen.</summary>
+internal sealed class VeilWindow : OverlayWindow
 {
     private const int AccentBlur = 3, AccentAcrylic = 4, AccentDrawAllBorders = 2;
     private const int WcaAccentPolicy = 19, DwmSystemBackdropType = 38, DwmTransientWindow = 3;
@@ -13,10 +13,6 @@ internal sealed class VeilWindow : Form
     /// <summary>Covers the bounds with the first recipe that applies to this window; the solid cover always does.</summary>
     public VeilWindow(PixelRect bounds, IReadOnlyList<BlurRecipe> recipes, uint tint, byte opacity)
     {
-        FormBorderStyle = FormBorderStyle.None;
-        ShowInTaskbar = false;
-        TopMost = true;
-        StartPosition = FormStartPosition.Manual;
         Text = "Screen Veil";
         Bounds = new Rectangle(bounds.Left, bounds.Top, bounds.Width, bounds.Height);
         Opacity = opacity / 255.0;
@@ -30,18 +26,6 @@ internal sealed class VeilWindow : Form
 
     /// <summary>The handle, kept for hiding the window from any thread.</summary>
     public IntPtr Window { get; }
-
-    protected override bool ShowWithoutActivation => true;
-
-    protected override CreateParams CreateParams
-    {
-        get
-        {
-            var p = base.CreateParams;
-            p.ExStyle |= Native.WS_EX_TOPMOST | Native.WS_EX_TOOLWINDOW | Native.WS_EX_NOACTIVATE;
-            return p;
-        }
-    }
 
     protected override void OnPaintBackground(PaintEventArgs e)
     {
