@@ -40,6 +40,7 @@ internal sealed class SettingsForm : Form
         foreach (var screen in Screens.All())
             _screens.Items.Add(screen.Key, settings.Chosen.Contains(screen.Key, StringComparer.OrdinalIgnoreCase));
         _screens.Enabled = settings.Scope == Scopes.Chosen;
+        // ItemCheck comes before the tick changes, so the ticked screens are read once it has.
         _screens.ItemCheck += (_, e) => BeginInvoke(new Action(() => Change(() => settings.Chosen = _screens.CheckedItems.Cast<string>().ToList())));
         Row("Screens", _screens);
 
