@@ -49,7 +49,7 @@ internal sealed class ButtonWindow : OverlayWindow
     }
 
     /// <summary>Starts the wait before the button dims to its idle opacity.</summary>
-    public void Dim()
+    private void Dim()
     {
         _leftAt = _clock.ElapsedMilliseconds;
         if (!_hovering) _timer.Start();
