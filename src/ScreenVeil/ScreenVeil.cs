@@ -310,9 +310,9 @@ public static class VeilLinks
         var word = (arg ?? "").Trim().Trim('"');
         if (word.StartsWith(Scheme + ":", StringComparison.OrdinalIgnoreCase))
             word = word[(Scheme.Length + 1)..];
-        word = word.TrimStart('/').TrimEnd('/');
         var cut = word.IndexOfAny(['?', '#']);
         if (cut >= 0) word = word[..cut];
+        word = word.TrimStart('/').TrimEnd('/');
         // Words are looked up in lower case, so "BLUR" and "Hide" both give "blur".
         return commands.GetValueOrDefault(word.ToLowerInvariant());
     }

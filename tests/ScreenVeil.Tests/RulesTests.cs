@@ -6,6 +6,7 @@ public class RulesTests
     [InlineData("\"screenveil:BLUR\"", "blur")]
     [InlineData("screenveil:///off/", "show")]
     [InlineData("screenveil:report?from=shortcut#x", "report")]
+    [InlineData("screenveil://blur/?from=x", "blur")]
     [InlineData("screenveil:", null)]
     [InlineData("screenveil:blurry", null)]
     [InlineData(null, null)]
