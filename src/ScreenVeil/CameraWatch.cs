@@ -100,10 +100,10 @@ internal sealed class CameraWatch : IDisposable
                     foreach (var s in g.SourceInfos)
                         if (s.SourceKind == MediaFrameSourceKind.Color && chosen is null)
                             chosen = (g, s);
-            if (chosen is null) { Set(State.NoCamera); return; }
             // The camera search took time, and a stop or a later start may have happened during
             // it.
             if (generation != _generation) return;
+            if (chosen is null) { Set(State.NoCamera); return; }
 
             // Shared first, so another program may keep using the camera;
             // exclusive only if that is refused.
@@ -113,8 +113,10 @@ internal sealed class CameraWatch : IDisposable
             {
                 capture.Dispose();
                 capture = new MediaCapture();
-                await capture.InitializeAsync(Settings(chosen.Value.group, MediaCaptureSharingMode.ExclusiveControl));
+                try { await capture.InitializeAsync(Settings(chosen.Value.group, MediaCaptureSharingMode.ExclusiveControl)); }
+                catch { capture.Dispose(); throw; }
             }
+            catch (UnauthorizedAccessException) { capture.Dispose(); throw; }
             // A capture set up for a start that is no longer current is thrown away here, so it
             // never takes the place of the newer one.
             if (generation != _generation) { capture.Dispose(); return; }
@@ -126,10 +128,13 @@ internal sealed class CameraWatch : IDisposable
             // makes this almost nothing.
             await PreferSmallFormat(source);
             var reader = await capture.CreateFrameReaderAsync(source);
+            if (generation != _generation) { reader.Dispose(); return; }
             _reader = reader;
             reader.AcquisitionMode = MediaFrameReaderAcquisitionMode.Realtime;
             reader.FrameArrived += OnFrame;
             var status = await reader.StartAsync();
+            // A stop or a newer start during the start has stopped this reader already.
+            if (generation != _generation) return;
             if (status != MediaFrameReaderStartStatus.Success)
             {
                 Problem = status.ToString();
@@ -143,6 +148,8 @@ internal sealed class CameraWatch : IDisposable
             CameraName = chosen.Value.info.DeviceInformation?.Name ?? chosen.Value.group.DisplayName ?? "the camera";
             Set(State.Watching);
         }
+        // A start that a stop or a newer start has replaced leaves the state and the camera to them.
+        catch (Exception) when (generation != _generation) { }
         catch (UnauthorizedAccessException) { await StopAsync(); Set(State.NoAccess); }
         catch (Exception ex) { Problem = ex.Message; await StopAsync(); Set(State.Failed); }
     }
