@@ -147,7 +147,7 @@ public static class VeilKeys
             >= 0x41 and <= 0x5A => ((char)virtualKey).ToString(),       // A-Z are their own codes
             >= 0x70 and <= 0x87 => "F" + (virtualKey - 0x70 + 1),       // F1-F24
             0xC0 => "`",
-            0x1B => "Esc",
+            EscapeKey => "Esc",
             0x20 => "Space",
             _ => $"key {virtualKey}",
         });
@@ -180,8 +180,8 @@ public static class Looks
     {
         Light => 0xA6F4F5F8,
         Clear => 0x0F000000,
-        Solid => 0xFF0E1015,
-        _ => 0x66000000,
+        Solid => VeilLook.Solid,
+        _ => VeilLook.Tint,
     };
 }
 /// <summary>Which screens a blur covers.</summary>
@@ -456,7 +456,7 @@ public static class VeilProduct
 {
     public const string Version = "1.9.0";
     /// <summary>The file name of the downloadable exe for this version.</summary>
-    public static string DownloadFileName => "ScreenVeil-Windows-1.9.0.exe";
+    public static string DownloadFileName => $"ScreenVeil-Windows-{Version}.exe";
     public static Valnovik.Common.ProductInfo Product { get; } = new Valnovik.Common.ProductInfo(
         "Screen Veil",
         "ScreenVeil",

@@ -369,7 +369,7 @@ public static class BlurPlan
 {
 
     // Windows 10 1507, Windows 10 1803 and Windows 11 22H2.
-    public const int FirstWindows10Build = 0x2800;
+    public const int FirstWindows10Build = 10240;
     public const int AcrylicBuild = 17134;
     public const int SystemBackdropBuild = 22621;
 
