@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 namespace ScreenVeil;
-/// <summary>Which sounds the veil silences when it lifts in front of you.</summary>
+/// <summary>Which sounds the veil silences when it goes up in front of you.</summary>
 public readonly record struct SoundChoices(bool Mute, bool Pause, bool PlayAgain);
 /// <summary>Whether sound handling applies to a blur, by what caused it: a blur the camera caused
 /// leaves sound alone.</summary>
@@ -44,7 +44,7 @@ public sealed class BlurSound
         if (!SoundRules.Applies(how) || (!choices.Mute && !choices.Pause)) return;
         Enqueue(() => DoBlurred(choices));
     }
-    /// <summary>The veil has just gone up. Restores the muted device and resumes what this paused.</summary>
+    /// <summary>The veil has just lifted. Restores the muted device and resumes what this paused.</summary>
     public void Shown(bool playAgain) => Enqueue(() => DoShown(playAgain));
     /// <summary>Puts back a device a previous run left muted, when that run died before it could.</summary>
     public void Recover(string mutedDevice)
